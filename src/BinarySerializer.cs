@@ -21,7 +21,7 @@ namespace LightningEngine
         {
             if(serializerType== SerializerType.MessagePack)
             {
-                return null;
+                return MessagePackSerializer.Deserialize(type, data, LFConvertUtil.Options);
             }
             else
             {
@@ -46,7 +46,7 @@ namespace LightningEngine
         {
             if (serializerType == SerializerType.MessagePack)
             {
-                return null;
+                return MessagePackSerializer.Serialize(target.GetType(), target, LFConvertUtil.Options);
             }
             else
             {

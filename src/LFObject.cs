@@ -667,7 +667,7 @@ namespace LightningEngine
             public Action<LFObject, object[]>  mGuidSetter;
             public object[] mArgs;
 
-            public GuidSetter(Action<LFObject, object[]> action, object[] args)
+            public GuidSetter(Action<LFObject, object[]> action, params object[] args)
             {
                 mGuidSetter = action;
                 mArgs = args;

@@ -2,7 +2,6 @@ using MessagePack;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine;
 
 namespace LightningEngine
 {

@@ -919,7 +919,7 @@ namespace LightningEngine
             else if (e.CommandType == typeof(PipeCommands.SendObject))
             {
                 PipeCommands.SendObject command = (PipeCommands.SendObject)e.Data;
-                import(command.mObject);
+                import(command.mObject as byte[]);
             }
         }
         #endregion
