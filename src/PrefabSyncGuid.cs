@@ -75,17 +75,32 @@ namespace LightningEngine
             m_KeyType = keyType;
         }
 
+        /// <summary>
+        /// Reads a file written by Save and rebuilds its lookups; null when there is no file.
+        /// </summary>
         public static PrefabSyncGuid Load(string path)
         {
-            return null;
+            if (!File.Exists(path))
+            {
+                return null;
+            }
+            PrefabSyncGuid syncGuid = MessagePackSerializer.Deserialize<PrefabSyncGuid>(File.ReadAllBytes(path), LFConvertUtil.Options);
+            syncGuid.reconstructGuidToSyncGuidDatabase();
+            return syncGuid;
         }
 
+        /// <summary>
+        /// Writes the records in LFConvertUtil's MessagePack format, which keeps each record's
+        /// type.
+        /// </summary>
         public void Save(string path)
         {
             // Pruning runs before the rebuild, so dropped records do not return to the lookups.
             Dirty = false;
             removeNotUsedSyncGuid();
             reconstructGuidToSyncGuidDatabase();
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, MessagePackSerializer.Serialize(this, LFConvertUtil.Options));
         }
 
         /// <summary>

@@ -23,8 +23,15 @@ namespace LightningEngine
             return LightningPath.ARTIFACTS_METADATA + Path.DirectorySeparatorChar + guid.ToString().Substring(0, 2) + Path.DirectorySeparatorChar + guid.ToString() +".meta";
         }
 
+        /// <summary>
+        /// Writes each entry to GetLocalFilePath of its Guid under the project.
+        /// </summary>
         public void Save()
         {
+            foreach (KeyValuePair<Guid, PrefabSyncGuid> kvp in m_PrefabSyncGuids)
+            {
+                kvp.Value.Save(LightningPath.ConvertRelativeToAbsolutePath(GetLocalFilePath(kvp.Key)));
+            }
         }
 
         public void Clear()
@@ -32,9 +39,21 @@ namespace LightningEngine
             m_PrefabSyncGuids.Clear();
         }
 
+        /// <summary>
+        /// The entry held here, else the one saved for the Guid, which is then held; null when
+        /// neither exists.
+        /// </summary>
         public PrefabSyncGuid Load(Guid prefabGuid)
         {
             PrefabSyncGuid syncGuid=null;
+            if (!m_PrefabSyncGuids.TryGetValue(prefabGuid, out syncGuid))
+            {
+                syncGuid = PrefabSyncGuid.Load(LightningPath.ConvertRelativeToAbsolutePath(GetLocalFilePath(prefabGuid)));
+                if (syncGuid != null)
+                {
+                    m_PrefabSyncGuids.Add(prefabGuid, syncGuid);
+                }
+            }
 
             if (syncGuid != null)
             {
