@@ -14,7 +14,7 @@ namespace LightningEngine
     public class LFTree : LFComponent
     {
         [MessagePack.Key("treeFunctionsAssets")]
-        public List<LFTreeFunctionAsset> mTreeFunctionsAssets;
+        public List<LFTreeFunctionAsset> mTreeFunctionsAssets = new List<LFTreeFunctionAsset>();
 
         [MessagePack.Key("selectedFunctionIndex")]
         public int mSelectedFunctionIndex;

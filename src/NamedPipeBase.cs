@@ -448,9 +448,11 @@ namespace LightningEngine
         /// <param name="returnAction">返却受信時のアクション</param>
         public async Task SendCommandWaitAsync(object command, Action<object> returnAction)
         {
-            var requestId = await SendCommandAsync(command).ConfigureAwait(false);
-
+            // The id is registered before sending, so a reply that arrives at once still finds
+            // its waiter.
+            var requestId = Guid.NewGuid().ToString();
             mWaitReceivedDictionary.TryAdd(requestId, null);
+            requestId = await SendCommandAsync(command, requestId).ConfigureAwait(false);
             // Polls every 10 ms until RunningAsync stores a non-null reply under this id. There is
             // no timeout.
             while (mWaitReceivedDictionary[requestId] == null)

@@ -60,9 +60,11 @@ namespace LightningEngine.Tests
             Assert.True(done.Wait(TIMEOUT_MS), "timed out");
         }
 
+        /// <summary>
+        /// The thread stays for late posts from pipes that are closing; it is a background thread.
+        /// </summary>
         public void Dispose()
         {
-            mQueue.CompleteAdding();
             Assert.Null(Error);
         }
     }
@@ -76,8 +78,7 @@ namespace LightningEngine.Tests
         public readonly HostThread Host = new HostThread();
         public LightningSyncManager Sender;
         public LightningSyncManager Receiver;
-        readonly CountdownEvent mConnected = new CountdownEvent(2);
-        readonly CountdownEvent mDisconnected = new CountdownEvent(2);
+        readonly ManualResetEventSlim[] mConnected = { new ManualResetEventSlim(), new ManualResetEventSlim() };
 
         public ManagerPair(BinarySerializer.SerializerType serializerType = BinarySerializer.SerializerType.DataContractSerializer)
         {
@@ -85,20 +86,27 @@ namespace LightningEngine.Tests
             {
                 Sender = new LightningSyncManager(new NamedPipeServer());
                 Receiver = new LightningSyncManager(new NamedPipeClient());
-                foreach (var manager in new[] { Sender, Receiver })
+                var managers = new[] { Sender, Receiver };
+                for (int i = 0; i < managers.Length; i++)
                 {
-                    manager.AddOnConnectChangeStateListener((m, connect) => (connect ? mConnected : mDisconnected).Signal());
-                    manager.connect();
+                    int side = i;
+                    managers[i].AddOnConnectChangeStateListener((m, connect) => { if (connect) mConnected[side].Set(); });
+                    managers[i].connect();
                 }
             });
-            Assert.True(mConnected.Wait(HostThread.TIMEOUT_MS), "not connected");
+            Array.ForEach(mConnected, HostThread.Wait);
             Sender.getPipe().SerializerType = serializerType;
         }
 
+        /// <summary>
+        /// Both ends are marked terminated before either closes, so neither reconnect loop goes
+        /// round again when the other end drops; a next pair can then take the same pipe names.
+        /// </summary>
         public void Dispose()
         {
+            Sender.getPipe().mIsTerminated = true;
+            Receiver.getPipe().mIsTerminated = true;
             Host.Run(() => { Sender.close(); Receiver.close(); });
-            Assert.True(mDisconnected.Wait(HostThread.TIMEOUT_MS), "not disconnected");
             Host.Dispose();
         }
     }

@@ -48,8 +48,8 @@ namespace LightningEngine.Tests
                 }
             };
 
-            server.Start("LightningEngineTest_Link");
-            client.Start("LightningEngineTest_Link");
+            server.Start("LightningEngineTest_Link" + serializerType);
+            client.Start("LightningEngineTest_Link" + serializerType);
             Assert.True(connected.Wait(TIMEOUT));
 
             await server.SendCommandAsync(new PipeCommands.MoveObject() { X = 2.0f });
@@ -60,6 +60,9 @@ namespace LightningEngine.Tests
             await server.SendCommandWaitAsync(new PipeCommands.GetCurrentPosition(), r => reply = r).WaitAsync(TIMEOUT);
             Assert.Equal(4.5f, ((PipeCommands.ReturnCurrentPosition)reply).CurrentX);
 
+            // Marked terminated first, the client hears the drop but makes no reconnect pass that
+            // a later test's server on the same name could meet.
+            client.mIsTerminated = true;
             server.Stop();
             Assert.True(clientLost.Wait(TIMEOUT));
             Assert.False(client.mIsConnected);
