@@ -196,6 +196,41 @@ namespace LightningEngine.Tests
         }
         #endregion
 
+        #region LFConstructor rules
+        /// <summary>
+        /// A transform whose parent was not imported becomes a root keeping its pose, and a second
+        /// root makes a wrapper root named and identified after the prefab.
+        /// </summary>
+        [Fact]
+        public void Constructor_MakesRootsOfUnparentedTransforms_AndWrapsSeveralRoots()
+        {
+            var prefab = new LFPrefab() { Name = "Room" };
+            var floor = Scene.NewObject("Floor", null, 0, 1, 0);
+            var lamp = Scene.NewObject("Lamp", floor, 0, 2, 0);
+            var wall = Scene.NewObject("Wall", null, 5, 0, 0);
+            var constructor = new LFConstructor();
+            constructor.SetLFAsset(prefab);
+
+            foreach (var lfObject in Scene.WithComponents(lamp, wall))
+            {
+                constructor.ManageImportItem(Reload(lfObject));
+            }
+            Assert.Equal("Wall", Assert.Single(prefab.RootObjects).Name);
+            constructor.Finish();
+
+            var root = Assert.Single(prefab.RootObjects);
+            byte[] wrapperGuid = prefab.Guid.ToByteArray();
+            wrapperGuid[15]++;
+            Assert.Equal(new Guid(wrapperGuid), root.Guid);
+            Assert.Equal("Room", root.Name);
+            Assert.Equal(new[] { "Wall", "Lamp" }, root.Transform.Children.Select(t => t.GameObject.Name));
+            Scene.Near(0, 2, 0, root.Transform.GetChild(1).Position);
+            Scene.Near(5, 0, 0, root.Transform.GetChild(0).Position);
+            Assert.Equal(2, constructor.GetImportedItems().Count);
+            Assert.Equal(4, constructor.GetImportedItems(true).Count);
+        }
+        #endregion
+
         #region Job 9: materials and textures
         [Fact]
         public void Material_SetsTexturesAndSwitchesModeByAlpha()

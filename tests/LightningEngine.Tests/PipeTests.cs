@@ -241,6 +241,8 @@ namespace LightningEngine.Tests
                 writer.fileWrite(objects, LightningFileWriter.WriteMode.FILE);
                 HostThread.Wait(written);
                 Assert.True(writeSucceeded);
+                writer.fileWrite(new List<LFObject>(), LightningFileWriter.WriteMode.FILE);
+                Assert.False(writeSucceeded);
                 Assert.StartsWith(LightningPath.LIBRARY_METADATA + Path.DirectorySeparatorChar + floor.Guid.ToString().Substring(0, 2), floor.GetRelativePath());
 
                 var imported = new ManualResetEventSlim();
@@ -296,6 +298,7 @@ namespace LightningEngine.Tests
                     manager.import(missing);
                     manager.import(broken);
                     manager.import(floor);
+                    Assert.False(manager.GetProgress(out int count, out int commandCount));
                     manager.endImport(3);
                     Assert.Equal(0, completed);
                     manager.import(floor.Transform);
