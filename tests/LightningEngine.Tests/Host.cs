@@ -39,20 +39,16 @@ namespace LightningEngine.Tests
             mQueue.Add(() => callback(state));
         }
 
-        public T Run<T>(Func<T> func)
-        {
-            T result = default;
-            Exception error = null;
-            var done = new ManualResetEventSlim();
-            Post(_ => { try { result = func(); } catch (Exception e) { error = e; } done.Set(); }, null);
-            Wait(done);
-            if (error != null) throw new AggregateException(error);
-            return result;
-        }
-
+        /// <summary>
+        /// Runs the action on this thread and waits for it; what it throws is thrown here.
+        /// </summary>
         public void Run(Action action)
         {
-            Run(() => { action(); return 0; });
+            Exception error = null;
+            var done = new ManualResetEventSlim();
+            Post(_ => { try { action(); } catch (Exception e) { error = e; } done.Set(); }, null);
+            Wait(done);
+            if (error != null) throw new AggregateException(error);
         }
 
         public static void Wait(ManualResetEventSlim done)
