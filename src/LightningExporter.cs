@@ -66,11 +66,8 @@ namespace LightningEngine
 
         public void AckCanSendCommand(bool can, BinarySerializer.SerializerType serializerType)
         {
-            NamedPipeBase pipe = mSyncManager.getPipe();
-            if (pipe != null)
-            {
-                pipe.SerializerType = serializerType;
-            }
+            // Only a manager with a pipe hears the CanSendCommand that this answers.
+            mSyncManager.getPipe().SerializerType = serializerType;
             sendMessage("AckCanSendCommand," + can);
         }
 
