@@ -143,7 +143,7 @@ namespace LightningEngine
             get { return (LFKeyframe) GetKey(index); }
         }
 
-        [IgnoreMember] public int length { get; }
+        [IgnoreMember] public int length { get { return mLFKeyframes.Length; } }
 
         /// <summary>
         /// Every element must be an LFKeyframe or the cast throws. The elements are then copied

@@ -74,18 +74,30 @@ namespace LightningEngine
 
         #region Copy and serialize
         /// <summary>
-        /// Copies every saved field, that is every field not marked NonSerialized, along src's
-        /// class chain into dst, which must be of src's type or a subclass of it.
+        /// Copies every value of the saved forms along src's class chain into dst, which must be
+        /// of src's type or a subclass of it: first the fields not marked NonSerialized and the
+        /// fields with a Key, then the Key properties that can be read and written.
         /// </summary>
         public static void CopyTo(LFObject src, LFObject dst)
         {
+            const BindingFlags FLAGS = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             for (Type type = src.GetType(); type != null; type = type.BaseType)
             {
-                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                foreach (FieldInfo field in type.GetFields(FLAGS))
                 {
-                    if (!field.IsNotSerialized)
+                    if (!field.IsNotSerialized || field.IsDefined(typeof(KeyAttribute), false))
                     {
                         field.SetValue(dst, field.GetValue(src));
+                    }
+                }
+            }
+            for (Type type = src.GetType(); type != null; type = type.BaseType)
+            {
+                foreach (PropertyInfo property in type.GetProperties(FLAGS))
+                {
+                    if (property.CanRead && property.CanWrite && property.IsDefined(typeof(KeyAttribute), false))
+                    {
+                        property.SetValue(dst, property.GetValue(src));
                     }
                 }
             }

@@ -1046,7 +1046,7 @@ namespace LightningEngine
 
         protected string CheckIllegalstring( string str )
         {
-            return str;
+            return LFConvertUtil.CheckFileNameIllegalstring( str );
         }
 
         protected string CheckDirectoryIllegalstring( string str )

@@ -407,7 +407,7 @@ namespace LightningEngine
 
         /// <summary>
         /// Example: rotating (1,0,0) by 90° about the up axis around the origin moves it to about
-        /// (0,0,-1). The world rotation is post-multiplied.
+        /// (0,0,-1). The world rotation is pre-multiplied, so the object turns with its position.
         /// </summary>
         public void RotateAround(LFVector3 point, LFVector3 axis, float angle)
         {
@@ -417,7 +417,7 @@ namespace LightningEngine
             position = (rot * position);
             position += point;
             Position = position;
-            Rotation *= rot;
+            Rotation = rot * Rotation;
         }
 
         /// <summary>

@@ -98,6 +98,7 @@ namespace LightningEngine
             }
             else
             {
+                parent = null;
                 ParentId = System.Guid.Empty;
             }
         }

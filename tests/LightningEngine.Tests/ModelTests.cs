@@ -122,6 +122,9 @@ namespace LightningEngine.Tests
             point.RotateAround(LFVector3.zero, LFVector3.up, 90);
             Scene.Near(0, 0, -1, point.Position);
             Scene.Near(0, 0, -1, point.Right);
+            var carried = Scene.NewObject("Carried", point.GameObject, 1, 0, 0).Transform;
+            point.RotateAround(LFVector3.zero, LFVector3.forward, 90);
+            Scene.Near(0, 0, -2, carried.Position);
         }
 
         [Fact]
@@ -312,13 +315,23 @@ namespace LightningEngine.Tests
                 string ies = Path.Combine(source, "lamp.ies");
                 File.WriteAllText(xml, "<luminaire/>");
                 File.WriteAllText(ies, "IESNA");
-                var light = new LFLight() { Name = "Lamp", LuminaireXmlPath = xml, IesSrcPath = ies };
+                var light = new LFLight("Assets/Lights", "Desk:Lamp") { Name = "Lamp", LuminaireXmlPath = xml, IesSrcPath = ies };
+                Assert.Equal("DeskLamp.light", light.FileName);
+                Assert.True(Reload(light).LoadFailure);
+                var lightParams = light.LightParams;
+                lightParams.SetFluxFactor(0.8f);
+                lightParams.SetLightCount(2);
+                lightParams.SetLockOverwriteBodyMesh(true);
+                lightParams.SetCalculationMode(LightParams.CalculationMode.EmmsiveOnly);
+                light.LightParams = lightParams;
 
                 var loaded = Reload(light);
                 Directory.Delete(source, true);
 
-                Assert.False(light.LoadFailure);
-                Assert.True(loaded.LoadFailure);
+                Assert.False(loaded.LoadFailure);
+                var loadedParams = loaded.LightParams;
+                Assert.Equal((0.8f, 2, true, LightParams.CalculationMode.EmmsiveOnly),
+                    (loadedParams.GetFluxFactor(), loadedParams.GetLightCount(), loadedParams.GetLockOverwriteBodyMesh(), loadedParams.GetCalculationMode()));
                 string xmlInLibrary = Path.Combine(LightningPath.LIBRARY_LUMINAIRE_XML, "Lamp-L1.xml");
                 string iesInLibrary = Path.Combine(LightningPath.LIBRARY_IES, "Lamp.ies");
                 Assert.Equal("<luminaire/>", File.ReadAllText(Path.Combine(project.Root, xmlInLibrary)));
@@ -347,7 +360,9 @@ namespace LightningEngine.Tests
             Assert.Equal(light.Guid, renderer.LightId);
 
             renderer.DivideNum = new LFVector2(0, -3);
+            renderer.mShadowTextureSize = LFLightRenderer.ShadowTextureSize.x512;
             var loaded = Reload(renderer);
+            Assert.Equal(LFLightRenderer.ShadowTextureSize.x512, loaded.mShadowTextureSize);
             Assert.Equal(1, loaded.DivideNum.x);
             Assert.Equal(1, loaded.DivideNum.y);
             Assert.Equal(800, loaded.OverrideLightFlux);
@@ -387,6 +402,7 @@ namespace LightningEngine.Tests
             Assert.Equal(0, tree.mSelectedFunctionIndex);
             Assert.Empty(trunk.ChildGuids);
             Assert.Equal(Guid.Empty, branch.ParentId);
+            Assert.Null(branch.parent);
         }
 
         [Fact]
@@ -434,6 +450,7 @@ namespace LightningEngine.Tests
             linear.RemoveKey(0);
             Assert.Equal(new[] { 0.5f, 2.0f }, linear.keys.Select(k => k.time));
             Assert.Equal(2, linear.GetKeyCount());
+            Assert.Equal(2, linear.length);
         }
         #endregion
 
@@ -508,7 +525,7 @@ namespace LightningEngine.Tests
         public void CopyTo_GivesTheSavedValuesAndKeepsTheOwnGuid()
         {
             var texture = new LFTexture();
-            var source = new LFMaterial() { Name = "Wood", ReferenceGuid = Guid.NewGuid(), m_Metalic = 0.3f };
+            var source = new LFMaterial() { Name = "Wood", ReferenceGuid = Guid.NewGuid(), m_Metalic = 0.3f, Cutoff = 0.35f, SmoothnessTextureChannel = 1 };
             source.SetColor(new LFColor(1, 0, 0, 0.5f));
             source.SetTexture(LFMaterial.LFTexEnviroment.TextureType._MainTex, texture);
             var copy = new LFMaterial();
@@ -520,6 +537,7 @@ namespace LightningEngine.Tests
             Assert.Equal(source.ReferenceGuid, copy.ReferenceGuid);
             Assert.Equal("Wood", copy.Name);
             Assert.Equal(0.3f, copy.m_Metalic);
+            Assert.Equal((0.35f, 1.0f), (copy.Cutoff, copy.SmoothnessTextureChannel));
             Assert.Equal(0.5f, copy.m_Color.a);
             Assert.Equal(LFMaterial.RenderingMode.Transparent, copy.Mode);
             Assert.Same(texture, copy.GetTexture(LFMaterial.LFTexEnviroment.TextureType._MainTex));
