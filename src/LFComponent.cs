@@ -1,6 +1,7 @@
 using MessagePack;
 using System;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 
 namespace LightningEngine
 {
@@ -42,10 +43,17 @@ namespace LightningEngine
         Guid mLFGameObjectId = Guid.Empty;
 
         /// <summary>
-        /// Not serialized, so every component starts enabled after loading.
+        /// Not serialized, so every component starts enabled after loading; DataContractSerializer
+        /// runs no field initializer, so OnDeserializing sets it.
         /// </summary>
         [NonSerialized]
         bool mEnable = true;
+
+        [OnDeserializing]
+        void OnDeserializing(StreamingContext context)
+        {
+            mEnable = true;
+        }
 
         [IgnoreMember]
         public bool enabled

@@ -33,6 +33,10 @@ namespace LightningEngine
     [KnownType(typeof(LightningEngine.DMX.LFDMXFixtureFunction))]
     [KnownType(typeof(LFTransform))]
     [KnownType(typeof(LFGameObject))]
+    [KnownType(typeof(LFLODGroup))]
+    [KnownType(typeof(LFDMXLightController))]
+    [KnownType(typeof(LFTreeTemplate))]
+    [KnownType(typeof(LFPrefabInstance))]
 
     [System.Serializable]
     [MessagePackObject(false)]

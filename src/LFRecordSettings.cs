@@ -1,6 +1,7 @@
 using MessagePack;
 using System;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 
 namespace LightningEngine
 {
@@ -33,6 +34,9 @@ namespace LightningEngine
 
         [Serializable]
         [MessagePackObject(false)]
+        [KnownType(typeof(LFRecordPovs.LFRecordPov))]
+        [KnownType(typeof(LFRecordPlayables.LFRecordPlayable))]
+        [KnownType(typeof(LFRecordPanoramas.LFRecordPanorama))]
         public class LFRecordInfo : LFRecordItem
         {
             [Key("recordItems")] public List<LFRecordItem> mRecordItems = new List<LFRecordItem>();

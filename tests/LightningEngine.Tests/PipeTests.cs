@@ -83,10 +83,13 @@ namespace LightningEngine.Tests
             Assert.Equal(prefab.Guid, Assert.IsType<LFPrefab>(Assert.Single(begin.m_LFObjects)).Guid);
             Assert.Equal("Assets", begin.Message);
 
-            var objects = RoundTrip(new PipeCommands.SendLFObjects() { m_LFObjects = Scene.WithComponents(lamp) }, serializerType).m_LFObjects;
+            var scene = new LFScene();
+            scene.RecordSettings.Add(new LFPOV());
+            var objects = RoundTrip(new PipeCommands.SendLFObjects() { m_LFObjects = Scene.WithComponents(lamp).Append(scene).ToList() }, serializerType).m_LFObjects;
             Assert.Equal("Lamp", Assert.IsType<LFGameObject>(objects[0]).Name);
             Assert.Equal(lamp.Transform.Guid, objects[1].Guid);
             Scene.Near(1, 2, 3, Assert.IsType<LFTransform>(objects[1]).LocalPosition);
+            Assert.IsType<LFRecordSettings.LFRecordPovs.LFRecordPov>(Assert.Single(Assert.IsType<LFScene>(objects[2]).RecordSettings.mRecordPovs.mRecordItems));
 
             Assert.Equal("End,3", RoundTrip(new PipeCommands.SendMessage() { Message = "End,3" }, serializerType).Message);
             Assert.Equal(new byte[] { 1, 2, 3 }, RoundTrip(new PipeCommands.SendObject() { mObject = new byte[] { 1, 2, 3 } }, serializerType).mObject);
@@ -186,6 +189,9 @@ namespace LightningEngine.Tests
                     var chair = Scene.NewObject("Chair", floor, 0, 0, 3);
                     table.AddComponent<LFMeshFilter>();
                     table.AddComponent<LFMeshRenderer>().SharedMaterials = new[] { material };
+                    var lod = new LFLOD();
+                    lod.SetLFMeshRenderer(new[] { table.GetComponent<LFMeshRenderer>() });
+                    floor.AddComponent<LFLODGroup>().SetLODs(new[] { lod });
 
                     pair.Sender.BeginCommand(new LFPrefab() { Name = "Room" }, "Assets");
                     pair.Sender.SendCommands(Scene.WithComponents(chair, table));
@@ -209,8 +215,10 @@ namespace LightningEngine.Tests
                 Assert.Equal(material.Guid, builtTable.GetComponent<LFMeshRenderer>().SharedMaterials[0].Guid);
                 Scene.Near(1, 0, -2, builtTable.Transform.Position);
                 Scene.Near(4, 0, 0, root.Transform.GetChild(1).Position);
+                Assert.Same(builtTable.GetComponent<LFMeshRenderer>(), root.GetComponent<LFLODGroup>().mLFLODs[0].lfMeshRenderers[0]);
+                Assert.All(built.RootObjects.Concat(root.Transform.Children.Select(c => c.GameObject)).SelectMany(o => o.Components), c => Assert.True(c.enabled));
                 Assert.Equal(4, built.ImportedItems.Count);
-                Assert.Equal(10, commandCount);
+                Assert.Equal(11, commandCount);
                 Assert.Equal(commandCount, importCount);
                 Assert.Equal(commandCount, importListenerCount);
             }
