@@ -76,7 +76,8 @@ namespace LightningEngine
         /// <summary>
         /// Copies every value of the saved forms along src's class chain into dst, which must be
         /// of src's type or a subclass of it: first the fields not marked NonSerialized and the
-        /// fields with a Key, then the Key properties that can be read and written.
+        /// fields with a Key, then the Key properties that can be read and written and whose value
+        /// the fields did not already give, so no setter runs again for a value in place.
         /// </summary>
         public static void CopyTo(LFObject src, LFObject dst)
         {
@@ -95,7 +96,8 @@ namespace LightningEngine
             {
                 foreach (PropertyInfo property in type.GetProperties(FLAGS))
                 {
-                    if (property.CanRead && property.CanWrite && property.IsDefined(typeof(KeyAttribute), false))
+                    if (property.CanRead && property.CanWrite && property.IsDefined(typeof(KeyAttribute), false)
+                        && !Equals(property.GetValue(src), property.GetValue(dst)))
                     {
                         property.SetValue(dst, property.GetValue(src));
                     }
