@@ -542,6 +542,13 @@ namespace LightningEngine.Tests
             Assert.Equal(LFMaterial.RenderingMode.Transparent, copy.Mode);
             Assert.Same(texture, copy.GetTexture(LFMaterial.LFTexEnviroment.TextureType._MainTex));
             Assert.Equal(copyGuid + LFObject.LIGHTNING_EXTENSION.MATERIAL, copy.FileName);
+
+            var lamp = Scene.NewObject("Lamp", null, 0, 0, 0);
+            var other = Scene.NewObject("Other", null, 0, 0, 0);
+            Guid otherTransformGuid = other.Transform.Guid;
+            lamp.CopyTo(other);
+            Assert.Equal("Lamp", other.Name);
+            Assert.Equal(otherTransformGuid, other.Transform.Guid);
         }
         #endregion
     }
