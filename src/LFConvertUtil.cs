@@ -96,10 +96,14 @@ namespace LightningEngine
             {
                 foreach (PropertyInfo property in type.GetProperties(FLAGS))
                 {
-                    if (property.CanRead && property.CanWrite && property.IsDefined(typeof(KeyAttribute), false)
-                        && !Equals(property.GetValue(src), property.GetValue(dst)))
+                    if (!property.CanRead || !property.CanWrite || !property.IsDefined(typeof(KeyAttribute), false))
                     {
-                        property.SetValue(dst, property.GetValue(src));
+                        continue;
+                    }
+                    object value = property.GetValue(src);
+                    if (!Equals(value, property.GetValue(dst)))
+                    {
+                        property.SetValue(dst, value);
                     }
                 }
             }
