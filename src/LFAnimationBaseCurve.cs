@@ -77,7 +77,7 @@ namespace LightningEngine
             if (this == o) return true;
             // Types must match exactly, so instances of different curve classes are never equal.
             if (o.GetType() != this.GetType()) return false;
-            return this.Equals((LFAnimationCurve) o);
+            return this.Equals((LFAnimationBaseCurve) o);
         }
 
         /// <summary>

@@ -254,8 +254,8 @@ namespace LightningEngine
                             foreach (var child in ts.Children)
                             {
                                 // Children belonging to the same prefab instance were already
-                                // produced by the prefab clone.
-                                if (child.GameObject.PrefabInstanceId.Equals(PrefabInstanceId) == true)
+                                // produced by the prefab clone; unresolved (null) slots are skipped.
+                                if (child == null || child.GameObject.PrefabInstanceId.Equals(PrefabInstanceId) == true)
                                 {
                                     continue; ;
                                 }

@@ -118,6 +118,7 @@ namespace LightningEngine
                 clone.mRotation = this.mRotation;
                 clone.mPivot = this.mPivot;
                 clone.mPitchType = this.mPitchType;
+                clone.mMarginType = this.mMarginType;
                 clone.mMarginRatio = this.mMarginRatio;
                 clone.mMarginDistance = this.mMarginDistance;
                 clone.mPitchDistance = this.mPitchDistance;

@@ -581,14 +581,14 @@ namespace LightningEngine
                     if (this.ReferenceGuid.Equals(Guid.Empty) == true)
                     {
                         // An unreferenced source becomes the reference target of its copy; a
-                        // source that already has a reference makes the copy point to its own new
-                        // Guid.
+                        // source that already has a reference passes that reference on to the
+                        // copy.
                         newObj.ReferenceGuid = this.Guid;
                     }
                     else
                     {
                         // 親に参照されている場合は、親と同じ参照値を持たせる
-                        newObj.ReferenceGuid = newObj.Guid;
+                        newObj.ReferenceGuid = this.ReferenceGuid;
                     }
                 }
 

@@ -103,7 +103,9 @@ namespace LightningEngine
             get { return this.mPOVIds; }
             set
             {
+                // New ids get new, unresolved slots.
                 this.mPOVIds = value;
+                this.mPovs = null;
                 this.initPovs();
             }
         }

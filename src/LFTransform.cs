@@ -248,16 +248,20 @@ namespace LightningEngine
         }
 
         /// <summary>
-        /// Unlike RemoveChild, this does not refresh ChildGuids or RootOrder.
+        /// Unlike RemoveChild, this does not refresh ChildGuids or RootOrder. It also removes a
+        /// slot whose child is still unresolved (null) after loading.
         /// </summary>
         public virtual void RemoveChildAt(int index)
         {
             if (m_Children.Count > index && index>=0)
             {
                 var child = this.GetChild(index);
-                child.SetParent(null);
+                if (child != null)
+                {
+                    child.SetParent(null);
+                }
                 m_Children.RemoveAt(index);
-                if (m_FastFindChildren.ContainsKey(child))
+                if (child != null && m_FastFindChildren.ContainsKey(child))
                 {
                     m_FastFindChildren.Remove(child);
                 }
@@ -266,9 +270,16 @@ namespace LightningEngine
 
         public virtual void RemoveChildren()
         {
-            // Each removal shrinks the list, so index 0 always reaches the next child.
+            // Each removal shrinks the list, so index 0 always reaches the next child. RemoveChild
+            // ignores null, so an unresolved slot is removed by index and ChildGuids refreshed.
             while (m_Children.Count != 0)
             {
+                if (this.GetChild(0) == null)
+                {
+                    RemoveChildAt(0);
+                    RefleshHierarchy(true);
+                    continue;
+                }
                 RemoveChild(this.GetChild(0), true);
             }
         }

@@ -142,11 +142,13 @@ namespace LightningEngine
 
             if (treeFunctionsAssets != null)
             {
-                // All copies are made before any parent is linked, so every parent index maps to
-                // an existing copy whatever the order.
+                // All copies are made and initialised before any parent is linked, so every parent
+                // index maps to an existing copy whatever the order, and no later Init drops a
+                // child already linked to it.
                 for (int i = 0; i < treeFunctionsAssets.Count; i++)
                 {
                     LFTreeFunctionAsset asset = treeFunctionsAssets[i].Instantiate();
+                    asset.Init(null, true);
                     mTreeFunctionsAssets.Add(asset);
                 }
 
@@ -157,7 +159,7 @@ namespace LightningEngine
                     // The source list and the copy list share indices, so the parent's source
                     // index picks its copy.
                     LFTreeFunctionAsset newParent = index == -1 ? null : mTreeFunctionsAssets[index];
-                    mTreeFunctionsAssets[i].Init(newParent, true);
+                    mTreeFunctionsAssets[i].SetParent(newParent);
                 }
             }
         }

@@ -78,6 +78,8 @@ namespace LightningEngine
         {
             if (sharedMaterials == null) return;
             mTreeMaterialIds = new Guid[sharedMaterials.Length];
+            mBarkMaterial = null;
+            mLeafMaterial = null;
             for (int i = 0; i < sharedMaterials.Length; i++)
             {
                 mTreeMaterialIds[i] = sharedMaterials[i].Guid;

@@ -226,14 +226,15 @@ namespace LightningEngine
                 }
                 else
                 {
-                    // The first object with this name creates the group and records the name.
+                    // The first object with this name creates the group.
                     syncGuids = new List<BaseSyncGuid>();
                     m_NameToSyncGuids.Add(lfObject.Name, syncGuids);
-                    m_GuidToName.Add(lfObject.Guid, lfObject.Name);
                 }
                 if (findSyncGuid == false)
                 {
+                    // Every new record has its name recorded, so Update can re-file it.
                     syncGuids.Add(syncGuid);
+                    m_GuidToName.Add(lfObject.Guid, lfObject.Name);
                 }
             }
             else        //Asset以下のオブジェクトの場合

@@ -32,6 +32,7 @@ namespace LightningEngine.Tests
             root.AddComponent<LFDMXLightController>();
             var grid = root.AddComponent<LFGridLayout>();
             grid.mLayoutProperty.mCorners.Add(new LFVector3(1, 0, 0));
+            grid.mLayoutProperty.mMarginType = LFGridLayout.LayoutProperty.MarginType.Distance;
             var replacer = root.AddComponent<LFReplacer>();
             replacer.AssetPaths.Add("Assets/Chair.prefab");
 
@@ -50,6 +51,7 @@ namespace LightningEngine.Tests
             var cloneGrid = clone.GetComponent<LFGridLayout>();
             Assert.NotSame(grid.mLayoutProperty.mCorners, cloneGrid.mLayoutProperty.mCorners);
             Assert.Equal(1, Assert.Single(cloneGrid.mLayoutProperty.mCorners).x);
+            Assert.Equal(LFGridLayout.LayoutProperty.MarginType.Distance, cloneGrid.mLayoutProperty.mMarginType);
             Assert.NotSame(replacer.AssetPaths, clone.GetComponent<LFReplacer>().AssetPaths);
             Assert.Equal(replacer.AssetPaths, clone.GetComponent<LFReplacer>().AssetPaths);
         }
@@ -69,6 +71,7 @@ namespace LightningEngine.Tests
             var materialCopy = (LFMaterial)material.Instantiate(false);
             Assert.NotEqual(material.Guid, materialCopy.Guid);
             Assert.Equal(material.Guid, materialCopy.ReferenceGuid);
+            Assert.Equal(material.Guid, materialCopy.Instantiate(false).ReferenceGuid);
             Assert.Equal(0.5f, materialCopy.m_Color.a);
             Assert.Equal(LFMaterial.RenderingMode.Transparent, materialCopy.Mode);
             Assert.Same(texture, materialCopy.GetTexture(LFMaterial.LFTexEnviroment.TextureType._MainTex));
@@ -145,6 +148,14 @@ namespace LightningEngine.Tests
             Assert.Equal(new[] { c, b }, parent.Children);
             Assert.Equal(new[] { 0, 1 }, parent.Children.Select(t => t.RootOrder));
             Assert.Equal(Guid.Empty, a.ParentId);
+
+            // Slots whose child has not been resolved after loading are null.
+            var loaded = Reload(parent);
+            loaded.RemoveChildAt(0);
+            Assert.Equal(new LFTransform[] { null }, loaded.Children);
+            Assert.True(System.Threading.Tasks.Task.Run(() => loaded.RemoveChildren()).Wait(HostThread.TIMEOUT_MS));
+            Assert.Empty(loaded.Children);
+            Assert.Empty(loaded.ChildGuids);
         }
         #endregion
 
@@ -388,6 +399,13 @@ namespace LightningEngine.Tests
             Assert.DoesNotContain(copy.mTreeFunctionsAssets, f => f.guid == trunk.guid);
             Assert.Same(copy.mTreeFunctionsAssets[0], copy.mTreeFunctionsAssets[1].parent);
             Assert.Equal(copy.mTreeFunctionsAssets[1].guid, copy.mTreeFunctionsAssets[2].ParentId);
+            // A node moved under a later node comes before its parent in the list.
+            var reparented = new LFTree();
+            reparented.CopyTreeFunctionsAssets(tree.mTreeFunctionsAssets);
+            reparented.mTreeFunctionsAssets[1].SetParent(reparented.mTreeFunctionsAssets[2]);
+            copy.CopyTreeFunctionsAssets(reparented.mTreeFunctionsAssets);
+            Assert.Equal(copy.mTreeFunctionsAssets[2].guid, copy.mTreeFunctionsAssets[1].ParentId);
+            Assert.Same(copy.mTreeFunctionsAssets[1], Assert.Single(copy.mTreeFunctionsAssets[2].children));
 
             tree.RandomizeTree();
             Assert.All(tree.mTreeFunctionsAssets, f => Assert.InRange(f.seed, 0, 9999));
@@ -451,6 +469,7 @@ namespace LightningEngine.Tests
             Assert.Equal(new[] { 0.5f, 2.0f }, linear.keys.Select(k => k.time));
             Assert.Equal(2, linear.GetKeyCount());
             Assert.Equal(2, linear.length);
+            Assert.False(new LFAnimationBaseCurve().Equals((object)new LFAnimationBaseCurve()));
         }
         #endregion
 

@@ -108,6 +108,10 @@ namespace LightningEngine.Tests
                 var records = database.Load(PREFAB);
                 Assert.Same(Assert.Single(records.NameToSyncGuids["ArmL"]), records.Find(first[1].Guid));
                 Assert.Equal(2, records.NameToSyncGuids["Arm"].Count);
+                bareArm.Name = "ArmR";
+                database.UpdatePrefabSyncGuid(PREFAB, bareArm);
+                Assert.Same(Assert.Single(records.NameToSyncGuids["ArmR"]), records.Find(bareArm.Guid));
+                Assert.Single(records.NameToSyncGuids["Arm"]);
             }
         }
 
