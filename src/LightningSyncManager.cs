@@ -390,8 +390,8 @@ namespace LightningEngine
             if (mIsAsync != async)
             {
                 mIsAsync = async;// true:非同期 false:同期
-                // Only inactive importers are updated; active ones keep their old mode until they
-                // are used again.
+                // Only inactive importers are updated here; active ones take the mode when they
+                // return to the pool.
                 for (int i = 0; i < this.mInactiveImporter.Count; i++)
                 {
                     this.mInactiveImporter[i].SetAsync(mIsAsync);
@@ -1006,6 +1006,7 @@ namespace LightningEngine
                 lock (mLockObject)
                 {
                     mActiveImporter.Remove(importer);
+                    importer.SetAsync(mIsAsync);
                     mInactiveImporter.Add(importer);
                 }
             }

@@ -86,6 +86,8 @@ namespace LightningEngine
 
         // 返却待ち受信したアクションのためのディクショナリ
         private ConcurrentDictionary<string, object> mWaitReceivedDictionary = new ConcurrentDictionary<string, object>();
+        // Marks a reply that has not arrived yet, since a reply itself may be null.
+        private static readonly object NO_REPLY = new object();
 
         /// <summary>
         /// なりすましレベル
@@ -172,8 +174,7 @@ namespace LightningEngine
                         isCommandName = true;
 
                         //　受信用データサイズを取得
-                        var lengthBytes = new byte[4];
-                        await mNamedPipeReadStream.ReadAsync(lengthBytes, 0, 4).ConfigureAwait(false);
+                        var lengthBytes = await ReadBytesAsync(mNamedPipeReadStream, 4).ConfigureAwait(false);
 
                         // Same four-byte BitConverter layout that SendCommandAsync writes.
                         int length = BitConverter.ToInt32(lengthBytes, 0);
@@ -451,11 +452,11 @@ namespace LightningEngine
             // The id is registered before sending, so a reply that arrives at once still finds
             // its waiter.
             var requestId = Guid.NewGuid().ToString();
-            mWaitReceivedDictionary.TryAdd(requestId, null);
+            mWaitReceivedDictionary.TryAdd(requestId, NO_REPLY);
             requestId = await SendCommandAsync(command, requestId).ConfigureAwait(false);
-            // Polls every 10 ms until RunningAsync stores a non-null reply under this id. There is
-            // no timeout.
-            while (mWaitReceivedDictionary[requestId] == null)
+            // Polls every 10 ms until RunningAsync stores the reply under this id; a reply with an
+            // empty or unreadable payload is stored as null. There is no timeout.
+            while (mWaitReceivedDictionary[requestId] == NO_REPLY)
             {
                 await Task.Delay(10).ConfigureAwait(false);
             }
@@ -479,8 +480,8 @@ namespace LightningEngine
             await stream.ReadAsync(inOneBuffer, 0, 1).ConfigureAwait(false);
             len += inOneBuffer[0];
 
-            var inBuffer = new byte[len];
-            await stream.ReadAsync(inBuffer, 0, len).ConfigureAwait(false);
+            // A header may arrive in several parts, so it is read until all len bytes are in.
+            var inBuffer = await ReadBytesAsync(stream, len).ConfigureAwait(false);
 
             return Encoding.UTF8.GetString(inBuffer);
         }

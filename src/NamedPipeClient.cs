@@ -22,7 +22,7 @@ namespace LightningEngine
         {
             LFConvertUtil.Log("Client : pipeName=" +pipeName + " Start mIsRunTask " + mIsRunTask.ToString(), 1);
             // mIsRunTask stops a second Start from launching another loop while one runs. It is
-            // cleared when the loop exits.
+            // cleared when the loop exits; a Start after Stop keeps an ending loop going.
             if (!mIsRunTask)
             {
                 mIsRunTask = true;
@@ -104,9 +104,18 @@ namespace LightningEngine
 
                     mIsRunTask = false;
                     LFConvertUtil.Log("Client : pipeName=" + pipeName + "  terminate ! スレッドID:" + Thread.CurrentThread.ManagedThreadId, 1);
+                    // A Start that came while this loop was ending starts a new loop.
+                    if (!mIsTerminated)
+                    {
+                        Start(pipeName);
+                    }
                     return;
 
                 }).ConfigureAwait(false);
+            }
+            else
+            {
+                base.Start(pipeName);
             }
         }
 

@@ -73,6 +73,7 @@ namespace LightningEngine
                             catch (Exception e)
                             {
                                 LFConvertUtil.LogError(e);
+                                continue;
                             }
                         }
 
@@ -133,9 +134,19 @@ namespace LightningEngine
                     }
                     mIsRunTask = false;
                     LFConvertUtil.Log("Server : pipeName=" + mPipeName + " terminate ! スレッドID:" + Thread.CurrentThread.ManagedThreadId, 1);
+                    // A Start that came while this loop was ending starts a new loop.
+                    if (success && !mIsTerminated)
+                    {
+                        Start(pipeName);
+                    }
                     return;
 
                 }).ConfigureAwait(false);
+            }
+            else
+            {
+                // A Start after Stop, while the loop is still ending, keeps it going.
+                base.Start(pipeName);
             }
         }
        

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using LightningEngine;
@@ -33,14 +35,19 @@ namespace LightningEngine.Tests
             var client = new NamedPipeClient();
             var connected = new CountdownEvent(2);
             var clientLost = new ManualResetEventSlim();
-            server.addOnConnectListener((p, connect) => { if (connect) connected.Signal(); });
-            client.addOnConnectListener((p, connect) => { if (connect) connected.Signal(); else clientLost.Set(); });
-            var moved = new TaskCompletionSource<object>();
+            var serverLost = new ManualResetEventSlim();
+            server.addOnConnectListener((p, connect) => { if (connect) connected.Signal(); else serverLost.Set(); });
+            // The client goes on only after the server has let go of the old link: on this
+            // platform a pipe server that is still open takes a connection and then drops it.
+            client.addOnConnectListener((p, connect) => { if (connect) connected.Signal(); else { clientLost.Set(); serverLost.Wait(TIMEOUT); Thread.Sleep(200); } });
+            var moved = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+            bool unreadableReply = false;
             client.mReceivedEvent += (s, e) =>
             {
                 if (e.CommandType == typeof(PipeCommands.GetCurrentPosition))
                 {
-                    client.SendCommandAsync(new PipeCommands.ReturnCurrentPosition() { CurrentX = 4.5f }, e.RequestId);
+                    object answer = new PipeCommands.ReturnCurrentPosition() { CurrentX = 4.5f };
+                    client.SendCommandAsync(unreadableReply ? e.RequestId : answer, e.RequestId);
                 }
                 else
                 {
@@ -59,6 +66,26 @@ namespace LightningEngine.Tests
             object reply = null;
             await server.SendCommandWaitAsync(new PipeCommands.GetCurrentPosition(), r => reply = r).WaitAsync(TIMEOUT);
             Assert.Equal(4.5f, ((PipeCommands.ReturnCurrentPosition)reply).CurrentX);
+            // A reply that is no command reads as null and still ends the wait.
+            unreadableReply = true;
+            await server.SendCommandWaitAsync(new PipeCommands.GetCurrentPosition(), r => reply = r).WaitAsync(TIMEOUT);
+            Assert.Null(reply);
+
+            // Started again at once after Stop, either end links up again.
+            foreach (NamedPipeBase end in new NamedPipeBase[] { server, client })
+            {
+                connected.Reset(2);
+                serverLost.Reset();
+                end.Stop();
+                end.Start("LightningEngineTest_Link" + serializerType);
+                Assert.True(connected.Wait(TIMEOUT));
+                moved = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+                await server.SendCommandAsync(new PipeCommands.MoveObject() { X = 3.0f });
+                Assert.Equal(3.0f, ((PipeCommands.MoveObject)await moved.Task.WaitAsync(TIMEOUT)).X);
+                // The client is back to reading, so its next Stop ends that read.
+                await Task.Delay(200);
+            }
+            clientLost.Reset();
 
             // Marked terminated first, the client hears the drop but makes no reconnect pass that
             // a later test's server on the same name could meet.
@@ -67,6 +94,35 @@ namespace LightningEngine.Tests
             Assert.True(clientLost.Wait(TIMEOUT));
             Assert.False(client.mIsConnected);
             client.Stop();
+        }
+
+        /// <summary>
+        /// A header that arrives in two parts is read whole.
+        /// </summary>
+        [Fact]
+        public async Task PipeLink_ReadsAHeaderThatArrivesInParts()
+        {
+            var server = new NamedPipeServer();
+            var received = new TaskCompletionSource<DataReceivedEventArgs>();
+            server.mReceivedEvent += (s, e) => received.TrySetResult(e);
+            server.Start("LightningEngineTest_Parts");
+            using (var toServer = new NamedPipeClientStream(".", "LightningEngineTest_Parts", PipeDirection.InOut))
+            using (var fromServer = new NamedPipeServerStream("LightningEngineTest_Partsreceive", PipeDirection.InOut, 1))
+            {
+                toServer.Connect(HostThread.TIMEOUT_MS);
+                await fromServer.WaitForConnectionAsync().WaitAsync(TIMEOUT);
+                byte[] header = Encoding.UTF8.GetBytes("MoveObject|request-1|0");
+                byte[] payload = BinarySerializer.Serialize(new PipeCommands.MoveObject() { X = 3.0f });
+
+                await toServer.WriteAsync(new byte[] { 0, (byte)header.Length }.Concat(header.Take(5)).ToArray());
+                await Task.Delay(200);
+                await toServer.WriteAsync(header.Skip(5).Concat(BitConverter.GetBytes(payload.Length)).Concat(payload).ToArray());
+
+                var e = await received.Task.WaitAsync(TIMEOUT);
+                Assert.Equal((typeof(PipeCommands.MoveObject), "request-1"), (e.CommandType, e.RequestId));
+                Assert.Equal(3.0f, ((PipeCommands.MoveObject)e.Data).X);
+                server.Stop();
+            }
         }
         #endregion
 
