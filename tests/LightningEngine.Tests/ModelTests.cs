@@ -153,7 +153,9 @@ namespace LightningEngine.Tests
             var loaded = Reload(parent);
             loaded.RemoveChildAt(0);
             Assert.Equal(new LFTransform[] { null }, loaded.Children);
-            Assert.True(System.Threading.Tasks.Task.Run(() => loaded.RemoveChildren()).Wait(HostThread.TIMEOUT_MS));
+            var removal = new System.Threading.Thread(loaded.RemoveChildren) { IsBackground = true };
+            removal.Start();
+            Assert.True(removal.Join(HostThread.TIMEOUT_MS));
             Assert.Empty(loaded.Children);
             Assert.Empty(loaded.ChildGuids);
         }
