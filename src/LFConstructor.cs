@@ -254,13 +254,13 @@ namespace LightningEngine
 
             foreach (KeyValuePair<LFTransform, List<LFTransform>> pair in parentItems)
             {
-                LFTransform items = pair.Key;
+                LFTransform parent = pair.Key;
 
                 List<LFTransform> children = new List<LFTransform>();
                 // While merging, existing child slots that resolve to null are skipped.
-                for (int i = 0; i < items.GetChildCount(); i++)
+                for (int i = 0; i < parent.GetChildCount(); i++)
                 {
-                    LFTransform childObject = items.GetChild(i);
+                    LFTransform childObject = parent.GetChild(i);
                     if (childObject != null)
                     {
                         children.Add(childObject);
@@ -349,15 +349,15 @@ namespace LightningEngine
                 return false;
             }
 
-            LFObject tempObject = null;
-            m_ImportedItemID.TryGetValue(item.Guid, out tempObject);
+            LFObject existing = null;
+            m_ImportedItemID.TryGetValue(item.Guid, out existing);
             // Importing the same object again does nothing. A different object with the same GUID
             // replaces the old one, which is destroyed by default.
-            if (tempObject != item)
+            if (existing != item)
             {
-                if (tempObject != null)
+                if (existing != null)
                 {
-                    OnReplaceItem(tempObject, item);
+                    OnReplaceItem(existing, item);
                     m_ImportedItemID[item.Guid] = item;
                 }
                 else

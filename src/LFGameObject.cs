@@ -177,7 +177,7 @@ namespace LightningEngine
                         // trailing slots stay Guid.Empty if any child is null.
                         Guid[] guidArray = new Guid[Transform.GetChildCount()];
                         List<LFTransform> newTsList = new List<LFTransform>();
-                        System.Int32 work_3 = 0;
+                        int childIndex = 0;
                         foreach (LFTransform ts in this.Transform.Children)
                         {
                             if (ts == null)
@@ -187,7 +187,7 @@ namespace LightningEngine
 
                             var newChildObj = ts.GameObject.OnInstantiate(notCloneAtAssetItem, mode, isRecursively, loadObject) as LFGameObject;
                             var newChildTs = newChildObj.Transform;
-                            guidArray[work_3++] = newChildTs.Guid;
+                            guidArray[childIndex++] = newChildTs.Guid;
                             newTsList.Add(newChildTs);
                         }
                         // Child IDs are assigned first and each cloned child is then placed at its

@@ -104,10 +104,10 @@ namespace LightningEngine
         /// </summary>
         void deserializeRenderers(LFObject lfMeshRenderes, object[] args)
         {
-            int index = (int)args[0];
-            int index2 = (int)args[1];
-            mLFLODs[index].lfMeshRenderers[index2] = (LFMeshRenderer)lfMeshRenderes;
-            mLFLODs[index].mLFMeshRendererIds[index2] = lfMeshRenderes.Guid;
+            int lodIndex = (int)args[0];
+            int slotIndex = (int)args[1];
+            mLFLODs[lodIndex].lfMeshRenderers[slotIndex] = (LFMeshRenderer)lfMeshRenderes;
+            mLFLODs[lodIndex].mLFMeshRendererIds[slotIndex] = lfMeshRenderes.Guid;
 
         }
 

@@ -155,9 +155,9 @@ namespace LightningEngine
             LFLightRenderer cp = ((LFLightRenderer)dst);
 
             //light params copy
-            var cpLightParamsted = cp.OverrideLightParams;
-            this.m_OverrideLightParams.CopyToAttributes(ref cpLightParamsted);
-            cp.OverrideLightParams = cpLightParamsted;
+            var lightParams = cp.OverrideLightParams;
+            this.m_OverrideLightParams.CopyToAttributes(ref lightParams);
+            cp.OverrideLightParams = lightParams;
 
             //others
             cp.Light = this.Light;

@@ -268,19 +268,19 @@ namespace LightningEngine {
 				return;
 			}
 
-			var olfTexItem = texEnviroment.m_TexItem;
+			var oldTexItem = texEnviroment.m_TexItem;
 
 			// The listener is moved only when the texture changes, so binding the same texture
 			// again never adds a second subscription.
-			if( olfTexItem != null && olfTexItem != lfTex ) {
-				olfTexItem.RemoveLoadedObjectListener( onLoadedTexture );
+			if( oldTexItem != null && oldTexItem != lfTex ) {
+				oldTexItem.RemoveLoadedObjectListener( onLoadedTexture );
 			}
 
 			// メソッドを呼ぶと、アセットファイルに書き込まれるので、フィールドを直接設定する
 			texEnviroment.m_TexId = lfTex.Guid;
 			texEnviroment.m_TexItem = lfTex;
 
-			if( olfTexItem != lfTex ) {
+			if( oldTexItem != lfTex ) {
 				lfTex.AddLoadedObjectListener( onLoadedTexture );
 			}
 		}

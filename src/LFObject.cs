@@ -488,38 +488,38 @@ namespace LightningEngine
         {
             // Clone first, then rewire: copies of list-holding components still point at source
             // Guids, which are mapped to their clones using CloneSrcGuid.
-            var child2 = OnInstantiate(notCloneAtAssetItem, mode, isRecursively, loadObject);
+            var clone = OnInstantiate(notCloneAtAssetItem, mode, isRecursively, loadObject);
 
             // Key is each clone's CloneSrcGuid, the Guid of the object it was copied from;
             // components returned uncloned as assets keep an empty CloneSrcGuid, so only the first
             // of those is kept and the rest are logged.
-            List<LFComponent> s_ItemList = child2.FindItems<LFComponent>(true);
+            List<LFComponent> components = clone.FindItems<LFComponent>(true);
             Dictionary<Guid, LFObject> cloneObjDic = new Dictionary<Guid, LFObject>();
 
-            foreach (var child3 in s_ItemList)
+            foreach (var component in components)
             {
-                if (cloneObjDic.ContainsKey(child3.CloneSrcGuid) == false)
+                if (cloneObjDic.ContainsKey(component.CloneSrcGuid) == false)
                 {
-                    cloneObjDic.Add(child3.CloneSrcGuid, child3);
+                    cloneObjDic.Add(component.CloneSrcGuid, component);
                 }
                 else
                 {
-                    LFConvertUtil.Log(" same CloneSrcGuid " + child3.CloneSrcGuid + " component = " + child3);
+                    LFConvertUtil.Log(" same CloneSrcGuid " + component.CloneSrcGuid + " component = " + component);
                 }
             }
 
-            foreach (var child2_work in s_ItemList)
+            foreach (var component in components)
             {
                 // グループ系で使用
                 // LODGroupとDMXだけで使用
                 // List<XXXX>のように配列で保持してるコンポーネントは内部のオブジェクトから直接pare:childとれないから、個別対応する必要がある。これはその対応。
-                System.Type type = child2_work.GetType();
+                System.Type type = component.GetType();
                 // Only these two component types are rewired here; others keep whatever references
                 // their OnCopy gave them.
                 if (type == typeof(LFLODGroup) ||
                     (type == typeof(LFDMXLightController)))
                 {
-                    foreach (GuidDeserializer deserializer in child2_work.FindGuidDeserializer())
+                    foreach (GuidDeserializer deserializer in component.FindGuidDeserializer())
                     {
                         LFObject cloneObj = null;
                         cloneObjDic.TryGetValue(deserializer.mGuid, out cloneObj);
@@ -533,13 +533,13 @@ namespace LightningEngine
 
             if (loadObject)
             {
-                foreach (var go in child2.FindItems<LFGameObject>(true))
+                foreach (var go in clone.FindItems<LFGameObject>(true))
                 {
                     go.FinalizeObject();
                 }
             }
 
-            return child2;
+            return clone;
         }
 
         /// <summary>
@@ -919,34 +919,34 @@ namespace LightningEngine
         {
             System.Collections.Generic.List<T> itemList = new System.Collections.Generic.List<T>();
 
-            HashSet<LFObject> work1 = new HashSet<LFObject>();
-            GetAllItem( work1 );
+            HashSet<LFObject> allItems = new HashSet<LFObject>();
+            GetAllItem( allItems );
 
-            foreach (var work2 in work1 )
+            foreach (var item in allItems )
             {
                 // Without subClass only the exact type T matches; with it, any object assignable
                 // to T.
-                if( ( work2.GetType() == typeof( T ) ) || ( subClass == true && (work2 as T) != null ) )
+                if( ( item.GetType() == typeof( T ) ) || ( subClass == true && (item as T) != null ) )
                 {
-                    itemList.Add( ( work2 as T ) );
+                    itemList.Add( ( item as T ) );
                 }
             }
             return itemList;
         }
 
 
-        public void GetAllItem( HashSet<LFObject> allLFObjectDic )
+        public void GetAllItem( HashSet<LFObject> allItems )
         {
 
             // Guards against cycles and shared objects: each object is visited once, so the set
             // ends up with unique items.
-            if( allLFObjectDic.Contains( this ) == true )
+            if( allItems.Contains( this ) == true )
             {
                 // 無限ループにならないようにする。
                 return;
             }
 
-            OnGetAllItem(allLFObjectDic);
+            OnGetAllItem(allItems);
 
         }
 
@@ -1039,13 +1039,13 @@ namespace LightningEngine
         /// <returns>LFObject</returns>
         protected LFObject FindObject( Guid guid )
         {
-            LFObject work2 = null;
+            LFObject found = null;
             if( m_FindObjectListener != null )
             {
-                work2 = m_FindObjectListener( this, guid );
+                found = m_FindObjectListener( this, guid );
             }
 
-            return work2;
+            return found;
         }
 
         protected string CheckIllegalstring( string str )

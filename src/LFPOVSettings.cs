@@ -30,7 +30,7 @@ namespace LightningEngine
             if (mThumbIds == null) mThumbIds = new Dictionary<Guid, Guid>();
             for (int i = 0; i < mPOVIds.Count; i++)
             {
-                addThumGuid(mPOVIds[i]);
+                addThumbGuid(mPOVIds[i]);
             }
         }
 
@@ -38,10 +38,10 @@ namespace LightningEngine
         {
             if (pov == null) return;
             if (!mPOVIds.Contains(pov.Guid)) mPOVIds.Add(pov.Guid);
-            addThumGuid(pov.Guid);
+            addThumbGuid(pov.Guid);
         }
 
-        private void addThumGuid(Guid povGuid)
+        private void addThumbGuid(Guid povGuid)
         {
             // A new thumbnail GUID is made only once per viewpoint, so an existing one is kept
             // stable.
@@ -53,9 +53,9 @@ namespace LightningEngine
         /// </summary>
         public Guid FindThumbGuid(LFPOV pov)
         {
-            Guid thumbGiuid = Guid.Empty;
-            mThumbIds.TryGetValue(pov.Guid, out thumbGiuid);
-            return thumbGiuid;
+            Guid thumbGuid = Guid.Empty;
+            mThumbIds.TryGetValue(pov.Guid, out thumbGuid);
+            return thumbGuid;
         }
 
         public void Remove(LFPOV pov)

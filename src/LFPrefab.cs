@@ -163,11 +163,11 @@ namespace LightningEngine {
                 // The wrapper's Guid comes from the prefab's Guid with the last byte increased by
                 // one, wrapping 0xFF to 0x00, so it is the same every time for the same prefab.
                 byte[] bytes = this.Guid.ToByteArray();
-                byte lastBye = bytes[ bytes.Length - 1 ];
-                if( lastBye == 0xff ) {
+                byte lastByte = bytes[ bytes.Length - 1 ];
+                if( lastByte == 0xff ) {
                     bytes[ bytes.Length - 1 ] = 0x00;
                 }else {
-                    bytes[ bytes.Length - 1 ] = lastBye = (byte)(lastBye + 1);
+                    bytes[ bytes.Length - 1 ] = (byte)(lastByte + 1);
                 }
                 this.m_RootObject.Guid = new Guid( bytes );
                 this.m_RootObject.Name = this.Name;

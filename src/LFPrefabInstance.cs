@@ -58,8 +58,8 @@ namespace LightningEngine
 				m_PrefabObjects = value;
 				m_PointerDic.Clear ();
 				if (m_PrefabObjects != null) {
-					foreach (KeyValuePair<System.Guid, PrefabObject> g in m_PrefabObjects) {
-						m_PointerDic.Add (g.Value.m_Instance.Guid, g.Value.m_Instance);
+					foreach (KeyValuePair<System.Guid, PrefabObject> entry in m_PrefabObjects) {
+						m_PointerDic.Add (entry.Value.m_Instance.Guid, entry.Value.m_Instance);
 					}
 				}
 			}

@@ -88,11 +88,11 @@ namespace LightningEngine
             public LFRecordItem Find(LFObject lfObject)
             {
                 LFRecordItem item = null;
-                foreach (var i in mRecordItems)
+                foreach (var record in mRecordItems)
                 {
-                    if (i.mGuid == lfObject.Guid)
+                    if (record.mGuid == lfObject.Guid)
                     {
-                        item = i;
+                        item = record;
                         break;
                     }
                 }

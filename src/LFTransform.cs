@@ -368,13 +368,13 @@ namespace LightningEngine
         void deserializeParent(LFObject item, object[] args)
         {
 
-            var thisOrg = (LFTransform)item;
+            var parent = (LFTransform)item;
 
-            if (thisOrg.ChildGuids != null &&
-                thisOrg.ChildGuids.Length > this.RootOrder &&
-                thisOrg.ChildGuids[this.RootOrder].Equals(this.Guid))
+            if (parent.ChildGuids != null &&
+                parent.ChildGuids.Length > this.RootOrder &&
+                parent.ChildGuids[this.RootOrder].Equals(this.Guid))
             {
-                thisOrg.DeserializeChild(this.RootOrder, this);
+                parent.DeserializeChild(this.RootOrder, this);
 
             }
 

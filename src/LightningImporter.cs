@@ -35,9 +35,9 @@ namespace LightningEngine
         /// <summary>
         /// The base version only stores the item and reports success.
         /// </summary>
-        public virtual bool import(ImportItem path)
+        public virtual bool import(ImportItem importItem)
         {
-            this.mImportItem = path;
+            this.mImportItem = importItem;
             return true;
         }
 

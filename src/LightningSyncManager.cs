@@ -487,16 +487,16 @@ namespace LightningEngine
         /// <summary>
         /// インポート開始を通知する
         /// </summary>
-        protected virtual void OnBeginImport(LFConstructor construtor)
+        protected virtual void OnBeginImport(LFConstructor constructor)
         {
             for (int i = 0; i < mOnBeginImportListeners.Count; i++)
             {
-                mOnBeginImportListeners[i](this, construtor);
+                mOnBeginImportListeners[i](this, constructor);
             }
 
             if (mOnBeginImportListener != null)
             {
-                mOnBeginImportListener(this, construtor);
+                mOnBeginImportListener(this, constructor);
             }
         }
 

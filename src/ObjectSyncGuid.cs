@@ -68,28 +68,28 @@ namespace LightningEngine
         public override bool OnValid(BaseSyncGuid other)
         {
             bool ret = true;
-            ObjectSyncGuid otherOjbectGuid = other as ObjectSyncGuid;
-            if (otherOjbectGuid == null)
+            ObjectSyncGuid otherObjectGuid = other as ObjectSyncGuid;
+            if (otherObjectGuid == null)
             {
                 return false;
             }
 
-            if( (m_Hierarchy == null && otherOjbectGuid.hierarchy != null) ||
-                (m_Hierarchy != null && otherOjbectGuid.hierarchy == null) )
+            if( (m_Hierarchy == null && otherObjectGuid.hierarchy != null) ||
+                (m_Hierarchy != null && otherObjectGuid.hierarchy == null) )
             {
                 ret = false;
             }
 
             if(ret)
             {
-                if ((m_ComponentSyncGuids == null && otherOjbectGuid.ComponentSyncGuids != null) ||
-                    (m_ComponentSyncGuids != null && otherOjbectGuid.ComponentSyncGuids == null))
+                if ((m_ComponentSyncGuids == null && otherObjectGuid.ComponentSyncGuids != null) ||
+                    (m_ComponentSyncGuids != null && otherObjectGuid.ComponentSyncGuids == null))
                 {
                     ret = false;
                 }
-                if (ret && m_ComponentSyncGuids != null && otherOjbectGuid.ComponentSyncGuids != null)
+                if (ret && m_ComponentSyncGuids != null && otherObjectGuid.ComponentSyncGuids != null)
                 {
-                    if (m_ComponentSyncGuids.Count != otherOjbectGuid.ComponentSyncGuids.Count)
+                    if (m_ComponentSyncGuids.Count != otherObjectGuid.ComponentSyncGuids.Count)
                     {
                         ret = false;
                     }
@@ -98,7 +98,7 @@ namespace LightningEngine
                         // Order matters: the same types in a different order do not match.
                         for (int i = 0; i < m_ComponentSyncGuids.Count; ++i)
                         {
-                            if (m_ComponentSyncGuids[i].classId != otherOjbectGuid.ComponentSyncGuids[i].classId)
+                            if (m_ComponentSyncGuids[i].classId != otherObjectGuid.ComponentSyncGuids[i].classId)
                             {
                                 ret = false;
                                 break;

@@ -171,15 +171,15 @@ namespace LightningEngine
                 m_NameToSyncGuids.Clear();
                 m_GuidToName.Clear();
                 m_GuidToSyncGuid.Clear();
-                foreach (BaseSyncGuid kvp in m_SyncGuids)
+                foreach (BaseSyncGuid syncGuid in m_SyncGuids)
                 {
-                    if (!m_GuidToSyncGuid.ContainsKey(kvp.Guid))
+                    if (!m_GuidToSyncGuid.ContainsKey(syncGuid.Guid))
                     {
-                        m_GuidToSyncGuid.Add(kvp.Guid, kvp);
+                        m_GuidToSyncGuid.Add(syncGuid.Guid, syncGuid);
                     }
                     else
                     {
-                        LFConvertUtil.LogError("PrefabSyncGuid:reconstructGuidToObjectSyncGuidDatabase already add { guid = " + kvp.Guid + ", value = " + kvp + "}");
+                        LFConvertUtil.LogError("PrefabSyncGuid:reconstructGuidToObjectSyncGuidDatabase already add { guid = " + syncGuid.Guid + ", value = " + syncGuid + "}");
                     }
                 }
             }
