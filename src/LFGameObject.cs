@@ -124,10 +124,9 @@ namespace LightningEngine
 
             for (int i = 0; i < m_ComponentIds.Length; i++)
             {
-                var GUID = Guid.Empty;
-                if (!GUID.Equals((Guid)m_ComponentIds[i]))
+                if (!Guid.Empty.Equals(m_ComponentIds[i]))
                 {
-                    deserializers.Add(new GuidDeserializer(m_ComponentIds[i], new GuidSetter(setComponent, new object[] { i }))); ;
+                    deserializers.Add(new GuidDeserializer(m_ComponentIds[i], new GuidSetter(setComponent, new object[] { i })));
                 }
             }
         }
@@ -257,7 +256,7 @@ namespace LightningEngine
                                 // produced by the prefab clone; unresolved (null) slots are skipped.
                                 if (child == null || child.GameObject.PrefabInstanceId.Equals(PrefabInstanceId) == true)
                                 {
-                                    continue; ;
+                                    continue;
                                 }
 
                                 var newChildObj = child.GameObject.OnInstantiate(notCloneAtAssetItem, mode, isRecursively, loadObject) as LFGameObject;

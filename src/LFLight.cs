@@ -281,7 +281,6 @@ namespace LightningEngine {
 			if( string.IsNullOrEmpty( LightningPath.PROJECT ) ) {
 				return null;
 			}
-			char split = System.IO.Path.DirectorySeparatorChar;
 			string relativeXmlPath = getLuminaireXmlRelativePath();
 			string XmlPath = null;
 			if (!string.IsNullOrEmpty(relativeXmlPath))

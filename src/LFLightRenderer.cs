@@ -187,10 +187,8 @@ namespace LightningEngine
         protected override void OnFindGuidDeserializer(List<GuidDeserializer> deserializers)
         {
             base.OnFindGuidDeserializer(deserializers);
-            // Empty!
-            Guid emptyGuid = Guid.Empty;
             // An empty ID means no light is linked, so no relink is registered.
-            if (emptyGuid.Equals(m_LightId)) return;
+            if (Guid.Empty.Equals(m_LightId)) return;
 
             deserializers.Add(new GuidDeserializer(m_LightId, new GuidSetter(deserializeLight)));
         }

@@ -190,8 +190,7 @@ namespace LightningEngine {
 			// Only slots with a texture id are queued; setTexture binds the texture once the id
 			// resolves.
 			for( int i = 0; i < m_TexEnv.Count; ++i ) {
-				Guid empty_guid = Guid.Empty;
-				if( !empty_guid.Equals( m_TexEnv[ i ].m_TexId ) ) {
+				if( !Guid.Empty.Equals( m_TexEnv[ i ].m_TexId ) ) {
 					deserializers.Add(
 						new GuidDeserializer(
 							m_TexEnv[ i ].m_TexId,

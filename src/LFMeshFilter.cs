@@ -59,9 +59,8 @@ namespace LightningEngine
         protected override void OnFindGuidDeserializer(List<GuidDeserializer> deserializers)
         {
             base.OnFindGuidDeserializer(deserializers);
-            var emptyId = new Guid();
             // With an empty id there is nothing to resolve, so no setter is registered.
-            if (!emptyId.Equals(mMeshId))
+            if (!Guid.Empty.Equals(mMeshId))
             {
                 deserializers.Add(new GuidDeserializer(mMeshId, new GuidSetter(setMesh)));
             }

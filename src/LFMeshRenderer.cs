@@ -118,10 +118,9 @@ namespace LightningEngine
             }
             for (int i = 0; i < mSharedMaterialIds.Length; i++)
             {
-                var emptyId = new Guid();
                 // An empty Guid marks an unassigned slot, and it is skipped, so the slot stays
                 // null.
-                if (!emptyId.Equals(mSharedMaterialIds[i]))
+                if (!Guid.Empty.Equals(mSharedMaterialIds[i]))
                 {
                     deserializers.Add(new GuidDeserializer(mSharedMaterialIds[i],
                     new GuidSetter(deserializeSharedMaterial, new object[] { i })));

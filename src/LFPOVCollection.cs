@@ -39,8 +39,7 @@ namespace LightningEngine
             }
             for (int i = 0; i < mPOVIds.Length; i++)
             {
-                var emptyId = new Guid();
-                if (!emptyId.Equals(mPOVIds[i]))
+                if (!Guid.Empty.Equals(mPOVIds[i]))
                 {
                     deserializers.Add(new GuidDeserializer(mPOVIds[i],
                     new GuidSetter(deserializePOVs, new object[] { i })));

@@ -392,9 +392,7 @@ namespace LightningEngine
         /// </summary>
         public void DeserializeChild(int index, LFObject item)
         {
-            var thisOrg = item;
-
-            LFTransform trans = (LFTransform)thisOrg;
+            LFTransform trans = (LFTransform)item;
             if (!m_FastFindChildren.ContainsKey(trans))
             {
                 m_FastFindChildren.Add(trans, trans);

@@ -49,8 +49,7 @@ namespace LightningEngine
             if (mTreeMaterialIds == null) return;
             for (int i = 0; i < mTreeMaterialIds.Length; i++)
             {
-                Guid emptyGuid = Guid.Empty;
-                if (!emptyGuid.Equals(mTreeMaterialIds[i]))
+                if (!Guid.Empty.Equals(mTreeMaterialIds[i]))
                 {
                     deserializers.Add(new GuidDeserializer(mTreeMaterialIds[i],
                         new GuidSetter(deserializeSharedMaterial, i)));

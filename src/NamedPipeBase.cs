@@ -347,7 +347,6 @@ namespace LightningEngine
                 if (mNamedPipeWriteStream != null)
                 {
                     //二重解放にならないように
-                    bool isConnected = mNamedPipeWriteStream.IsConnected;
                     mNamedPipeWriteStream.Close();
                     mNamedPipeWriteStream.Dispose();
                     mNamedPipeWriteStream = null;
