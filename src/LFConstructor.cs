@@ -450,7 +450,7 @@ namespace LightningEngine
 
         protected virtual void OnAddChild(LFTransform child_item, LFTransform parent_item)
         {
-            parent_item.AddChild(child_item, -1, true, true);
+            parent_item.AddChild(child_item, LFObject.DONT_CARE, true, true);
         }
     }
 }

@@ -175,10 +175,10 @@ namespace LightningEngine {
 
                 // ルアオブジェクトが複数の場合は親を追加する
                 this.m_RootObjects.Add( this.m_RootObject );
-                this.m_RootObject.Transform.AddChild( oldRoot.Transform, -1, false, false );
-                m_RootObject.Transform.AddChild( lfGameObject.Transform, -1, false, false  );
+                this.m_RootObject.Transform.AddChild( oldRoot.Transform, DONT_CARE, false, false );
+                m_RootObject.Transform.AddChild( lfGameObject.Transform, DONT_CARE, false, false  );
             }else {
-                m_RootObject.Transform.AddChild( lfGameObject.Transform, -1, false, false  );
+                m_RootObject.Transform.AddChild( lfGameObject.Transform, DONT_CARE, false, false  );
             }
         }
     }

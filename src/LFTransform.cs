@@ -139,13 +139,13 @@ namespace LightningEngine
         /// <param name="child">Child.</param>
         /// <param name="index">Index.</param>
         /// <param name="updateOrder">If set to <c>true</c> update order.</param>
-        public void AddChild(LFTransform child, int index = -1, bool updateOrder = true, bool reflesh = true)
+        public void AddChild(LFTransform child, int index = DONT_CARE, bool updateOrder = true, bool reflesh = true)
         {
             if (child == null)
             {
                 return;
             }
-            if(m_Children.Count<index||index==-1)
+            if(m_Children.Count<index||index==DONT_CARE)
             {
                 index= m_Children.Count;
             }
